@@ -12,7 +12,7 @@ public abstract partial class UserManagementSession
     private readonly BrowserSsoClient sso;
     private readonly IJSRuntime js;
     private readonly NavigationManager navigation;
-    private const string ModulePath = "./_content/Stingray.UserManagement.Sso.Client/v1/browserSso.js?v=1.4.0";
+    internal const string ModulePath = "./_content/Stingray.UserManagement.Sso.Client/v1/browserSso.js?v=1.4.0";
     private readonly IServerSession? server;
 
     protected UserManagementSession(BrowserSsoClient sso, IJSRuntime js, NavigationManager navigation, IServerSession? server = null)
@@ -94,6 +94,25 @@ public abstract partial class UserManagementSession
         // exp all count as expired through MinValue.
         var expms = await MatchesConfigurationAsync() && TokenClaims.Read(await GetAccessTokenAsync())?.Expires is { } e ? e : DateTimeOffset.MinValue;
         return expms > DateTimeOffset.UtcNow;
+    }
+
+    /// <summary>
+    /// The gate's check. A check that fails is Unavailable rather than SignedOut, so a passing fault never
+    /// sends a working user back through sign-in. A server-run session asks the server for its token, since
+    /// HasUnexpiredSessionAsync asks back here for one.
+    /// </summary>
+    public async Task<SessionState> CheckSessionAsync()
+    {
+        try
+        {
+            var token = server is null && !await HasUnexpiredSessionAsync() ? null : await GetAccessTokenAsync();
+            if (token is null) return SessionState.SignedOut;
+            return await HasProfileAsync() || await LoadProfileAsync(token) ? SessionState.Ready : SessionState.Denied;
+        }
+        catch (Exception ex) when (ex is HttpRequestException or JSException)
+        {
+            return SessionState.Unavailable;
+        }
     }
 
     public Task<bool> TrySignInAsync(string returnUrl) => SignInAsync(returnUrl, false);
