@@ -20,7 +20,7 @@ public sealed record TokenClaims(string? Subject, DateTimeOffset? Expires)
             using var document = JsonDocument.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(payload)));
             var root = document.RootElement;
             var subject = root.TryGetProperty("sub", out var s) && s.ValueKind == JsonValueKind.String ? s.GetString() : null;
-            var expires = root.TryGetProperty("exp", out var e) && e.TryGetInt64(out var exp)
+            var expires = root.TryGetProperty("exp", out var e) && e.ValueKind == JsonValueKind.Number && e.TryGetInt64(out var exp)
                 ? DateTimeOffset.FromUnixTimeSeconds(exp)
                 : (DateTimeOffset?)null;
             // An empty sub is treated as absent. A non-integer exp gives null rather than an
