@@ -1,6 +1,5 @@
 using System.Buffers.Text;
 using System.Collections.Specialized;
-using System.Net;
 using System.Net.Http.Json;
 using System.Text;
 using System.Web;
@@ -55,7 +54,7 @@ sealed class FakeAuthority : HttpMessageHandler
         if (request.Method == HttpMethod.Get)
             return new() { Content = JsonContent.Create(new { authorization_endpoint = Root + "/authorize", token_endpoint = Root + "/token", end_session_endpoint = Root + "/logout" }) };
         Exchange = HttpUtility.ParseQueryString(await request.Content!.ReadAsStringAsync(cancellationToken));
-        return new(Token is null ? HttpStatusCode.BadRequest : HttpStatusCode.OK) { Content = JsonContent.Create(new { access_token = Token }) };
+        return new() { Content = JsonContent.Create(new { access_token = Token }) };
     }
 }
 
