@@ -92,8 +92,8 @@ public abstract partial class UserManagementSession
         }
         // A session for another configuration, a missing or unreadable token, or a token without
         // exp all count as expired through MinValue.
-        var expms = await MatchesConfigurationAsync() && TokenClaims.Read(await GetAccessTokenAsync())?.Expires is { } e ? e : DateTimeOffset.MinValue;
-        return expms > DateTimeOffset.UtcNow;
+        var expires = await MatchesConfigurationAsync() && TokenClaims.Read(await GetAccessTokenAsync())?.Expires is { } e ? e : DateTimeOffset.MinValue;
+        return expires > DateTimeOffset.UtcNow;
     }
 
     /// <summary>
